@@ -1,0 +1,7 @@
+namespace LinnenbachLauncher
+{
+    public class Settings
+    {
+        public string InstallDir { get; set; }
+    }
+}
