@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -70,10 +71,49 @@ namespace LinnenbachLauncher.Tests
             return form;
         }
 
+        private static object Call(LauncherForm form, string method, params object[] args)
+        {
+            return typeof(LauncherForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly).Invoke(form, args);
+        }
+
         private static void Run(LauncherForm form, string method, params object[] args)
         {
-            var task = typeof(LauncherForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args) as Task;
+            var task = Call(form, method, args) as Task;
             Pump(() => task == null || task.IsCompleted);
+        }
+
+        // Paints the form once, which lays out its buttons, then uses the mouse at a point or a button.
+        private static void Mouse(LauncherForm form, string handler, object at, MouseButtons button = MouseButtons.Left)
+        {
+            using (var bitmap = new Bitmap(form.ClientSize.Width, form.ClientSize.Height))
+            using (var g = Graphics.FromImage(bitmap))
+                Call(form, "OnPaint", new PaintEventArgs(g, form.ClientRectangle));
+            var p = at as Point? ?? Field<Rectangle>(form, (string)at).Location + new Size(5, 5);
+            Call(form, handler, form, new MouseEventArgs(button, 1, p.X, p.Y, 0));
+        }
+
+        private static void Executable(string path, string script)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "#!/bin/sh\n" + script + "\n");
+            Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
+        }
+
+        private static string WaitForText(string path)
+        {
+            Pump(() => File.Exists(path) && new FileInfo(path).Length > 0);
+            return File.ReadAllText(path).Trim();
+        }
+
+        private static void SetRuntime(bool installed)
+        {
+            using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            {
+                hklm.DeleteSubKeyTree(RuntimeKey, false);
+                if (installed)
+                    using (var key = hklm.CreateSubKey(RuntimeKey))
+                        key.SetValue("Installed", 1);
+            }
         }
 
         private static T Field<T>(LauncherForm form, string name)
@@ -166,6 +206,165 @@ namespace LinnenbachLauncher.Tests
             Directory.Delete(GameDir, true);
             Run(form, "Check");
             Assert.Equal("Offline: Keine Verbindung zum Update-Server", State(form));
+        }
+
+        [Fact]
+        public void InstallPutsEveryFileInPlaceAndRemembersTheFolder()
+        {
+            Publish("1.0.0", "Linnenbach.exe", "spiel", "Daten/welt.dat", "wald");
+            var form = Start();
+            Answer(DialogResult.Yes);
+            Call(form, "PrimaryClick");
+            Pump(() => Field<object>(form, "state").ToString() != "Working");
+            Assert.Equal("Ready: Version 1.0.0 · bereit", State(form));
+            Assert.Equal("wald", File.ReadAllText(Path.Combine(GameDir, "Daten", "welt.dat")));
+            Assert.Equal("1.0.0", new Updater("", GameDir).Installed().Version);
+            Assert.Contains("Spiel", File.ReadAllText(Path.Combine(Updater.AppDir, "settings.json")));
+        }
+
+        [Fact]
+        public void UpdateDownloadsOnlyTheChangedFile()
+        {
+            var form = Installed("Linnenbach.exe", "spiel", "Daten/version.txt", "1.0.0");
+            Publish("1.1.0", "Linnenbach.exe", "spiel", "Daten/version.txt", "1.1.0");
+            Run(form, "Check");
+            server.Requests.Clear();
+            Run(form, "RunUpdate", false);
+            Assert.Equal("Ready: Version 1.1.0 · bereit", State(form));
+            Assert.Equal(new[] { "files/Daten/version.txt" }, server.Requests);
+            Assert.Equal("1.1.0", File.ReadAllText(Path.Combine(GameDir, "Daten", "version.txt")));
+        }
+
+        [Fact]
+        public void CancelledInstallGoesOnWhereItStopped()
+        {
+            Publish("1.0.0", "Linnenbach.exe", "spiel", "Daten/a.dat", "a", "Daten/b.dat", "b");
+            var form = Start();
+            server.OnRequest = path =>
+            {
+                if (path == "files/Daten/b.dat") Field<CancellationTokenSource>(form, "cts").Cancel();
+            };
+            Run(form, "RunUpdate", false);
+            Assert.Equal("NeedInstall: Abgebrochen – beim nächsten Mal geht es dort weiter", State(form));
+            Assert.False(File.Exists(InstalledJson));
+            Assert.Equal(2, Directory.GetFiles(GameDir, "*", SearchOption.AllDirectories).Length);
+
+            server.OnRequest = _ => { };
+            server.Requests.Clear();
+            Run(form, "RunUpdate", false);
+            Assert.Equal("Ready: Version 1.0.0 · bereit", State(form));
+            Assert.Equal(new[] { "files/Daten/b.dat" }, server.Requests);
+        }
+
+        [Fact]
+        public void RepairRestoresOnlyTheDamagedFile()
+        {
+            var form = Installed("Linnenbach.exe", "spiel", "Daten/a.dat", "aaaa");
+            File.WriteAllText(Path.Combine(GameDir, "Daten", "a.dat"), "xxxx");
+            Mouse(form, "OnDown", "repairRect");
+            Pump(() => Field<object>(form, "state").ToString() != "Working");
+            Assert.Equal("Ready: Version 1.0.0 · bereit", State(form));
+            Assert.Equal(new[] { "files/Daten/a.dat" }, server.Requests);
+            Assert.Equal("aaaa", File.ReadAllText(Path.Combine(GameDir, "Daten", "a.dat")));
+        }
+
+        [Fact]
+        public void DamagedDownloadEndsInAnErrorNamingTheFile()
+        {
+            Publish("1.0.0", "Linnenbach.exe", "spiel", "Daten/a.dat", "aaaa");
+            server.Files["files/Daten/a.dat"] = Encoding.UTF8.GetBytes("bbbb");
+            var form = Start();
+            Run(form, "RunUpdate", false);
+            Assert.Equal("Error: Die Datei Daten/a.dat wurde fehlerhaft heruntergeladen.", State(form));
+            Assert.False(File.Exists(Path.Combine(GameDir, "Daten", "a.dat")));
+            Assert.False(File.Exists(InstalledJson));
+        }
+
+        [Fact]
+        public void PlayStartsTheGameInItsFolder()
+        {
+            var form = Installed("Linnenbach.exe", "");
+            Executable(Path.Combine(GameDir, "Linnenbach.exe"), "pwd > started.txt");
+            SetRuntime(true);
+            Mouse(form, "OnDown", "playRect");
+            Assert.Equal(GameDir, WaitForText(Path.Combine(GameDir, "started.txt")));
+            Assert.Equal(FormWindowState.Minimized, form.WindowState);
+        }
+
+        [Fact]
+        public void RuntimeCheckTellsInstalledFromMissing()
+        {
+            SetRuntime(false);
+            Assert.False(Prerequisites.RuntimeInstalled());
+            SetRuntime(true);
+            Assert.True(Prerequisites.RuntimeInstalled());
+        }
+
+        [Fact]
+        public void FolderShowsTheInstallFolder()
+        {
+            var form = Installed("Linnenbach.exe", "spiel");
+            string bin = Path.Combine(Root, "bin"), opened = Path.Combine(Root, "opened.txt");
+            Executable(Path.Combine(bin, "explorer.exe"), "echo \"$*\" > \"" + opened + "\"");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Mouse(form, "OnDown", "folderRect");
+            Assert.Equal(GameDir, WaitForText(opened));
+        }
+
+        [Fact]
+        public void UninstallRemovesTheGameAndShortcutsAndChecksAgain()
+        {
+            var form = Installed("Linnenbach.exe", "spiel");
+            string link = Path.Combine(Root, "desktop", "Linnenbach City.lnk");
+            Directory.CreateDirectory(Path.GetDirectoryName(link));
+            File.WriteAllText(link, "");
+            Answer(DialogResult.Yes);
+            Mouse(form, "OnDown", "uninstallRect");
+            Pump(() => Field<object>(form, "state").ToString() != "Checking");
+            Assert.Equal("NeedInstall: Version 1.0.0 · 0.0 GB", State(form));
+            Assert.False(Directory.Exists(GameDir));
+            Assert.False(File.Exists(InstalledJson));
+            Assert.False(File.Exists(link));
+        }
+
+        [Fact]
+        public void SelfUpdateKeepsTheLauncherWithoutANewerWholeOne()
+        {
+            Publish("1.0.0", "Linnenbach.exe", "spiel");
+            server.Files["launcher/new.exe"] = new byte[] { 1, 2, 3 };
+            server.Files["launcher/launcher.json"] = Encoding.UTF8.GetBytes("{\"Version\":\"1.0.0\",\"Url\":\"launcher/new.exe\"}");
+            var form = Start();
+            Assert.DoesNotContain("launcher/new.exe", server.Requests);
+            server.Files["launcher/launcher.json"] = Encoding.UTF8.GetBytes("{\"Version\":\"9.0.0\",\"Url\":\"launcher/new.exe\",\"Sha256\":\"00\"}");
+            Run(form, "Check");
+            Assert.Contains("launcher/new.exe", server.Requests);
+            Assert.False(File.Exists(Application.ExecutablePath + ".new"));
+            Assert.Equal("NeedInstall: Version 1.0.0 · 0.0 GB", State(form));
+        }
+
+        [Fact]
+        public void WindowDragsHighlightsMinimizesAndCloseCancelsWork()
+        {
+            Publish("1.0.0", "Linnenbach.exe", "spiel");
+            var form = Start();
+            Mouse(form, "OnMove", "playRect", MouseButtons.None);
+            Assert.Equal("play", Field<string>(form, "hover"));
+            var at = form.Location;
+            Mouse(form, "OnDown", new Point(300, 10));
+            Mouse(form, "OnMove", new Point(340, 30));
+            Assert.Equal(at + new Size(40, 20), form.Location);
+            Mouse(form, "OnDown", "minRect");
+            Assert.Equal(FormWindowState.Minimized, form.WindowState);
+
+            var gate = new ManualResetEvent(false);
+            server.OnRequest = path => { if (path.StartsWith("files/")) gate.WaitOne(); };
+            Call(form, "RunUpdate", false);
+            Pump(() => server.Requests.Contains("files/Linnenbach.exe"));
+            Mouse(form, "OnDown", "closeRect");
+            gate.Set();
+            Pump(() => Field<object>(form, "state").ToString() != "Working");
+            Assert.Equal("NeedInstall: Abgebrochen – beim nächsten Mal geht es dort weiter", State(form));
+            Assert.True(form.IsDisposed);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Threading;
 
@@ -31,9 +32,13 @@ namespace LinnenbachLauncher.Tests
                 lock (Requests) Requests.Add(path);
                 OnRequest(path);
                 byte[] data;
-                if (Files.TryGetValue(path, out data)) c.Response.OutputStream.Write(data, 0, data.Length);
-                else c.Response.StatusCode = 404;
-                c.Response.Close();
+                try
+                {
+                    if (Files.TryGetValue(path, out data)) c.Response.OutputStream.Write(data, 0, data.Length);
+                    else c.Response.StatusCode = 404;
+                    c.Response.Close();
+                }
+                catch (IOException) { } // the client gave up
             }
         }
 
