@@ -70,22 +70,20 @@ namespace LinnenbachLauncher
             // An update trusts files that are unchanged and have their size; the rest are hashed.
             var check = latest.Files.Where(f => repair || !Lists(old, f) || !HasSize(f)).ToList();
             var hashing = new Progress { Phase = "Prüfe Dateien", Total = check.Where(HasSize).Sum(f => f.Size) };
+            var clock = Stopwatch.StartNew();
             var fetch = new List<ManifestFile>();
             foreach (var f in check)
             {
-                ct.ThrowIfCancellationRequested();
                 if (HasSize(f))
                 {
-                    bool good = Hash(Target(f)) == f.Sha256;
-                    hashing.Done += f.Size;
-                    report(hashing);
-                    if (good) continue;
+                    using (var from = File.OpenRead(Target(f)))
+                        if (await Copy(from, Stream.Null, hashing, clock, report, ct) == f.Sha256) continue;
                 }
                 fetch.Add(f);
             }
 
             var download = new Progress { Phase = "Download", Total = fetch.Sum(f => f.Size) };
-            var clock = Stopwatch.StartNew();
+            clock.Restart();
             foreach (var f in fetch)
                 await Download(f, download, clock, report, ct);
             Directory.CreateDirectory(AppDir);
@@ -101,29 +99,40 @@ namespace LinnenbachLauncher
                 using (var r = await http.GetAsync(BaseUrl + "/files/" + f.Path, HttpCompletionOption.ResponseHeadersRead, ct))
                 {
                     r.EnsureSuccessStatusCode();
+                    string sha;
                     using (var from = await r.Content.ReadAsStreamAsync())
                     using (var to = File.Create(part))
-                    {
-                        var buffer = new byte[81920];
-                        int n;
-                        while ((n = await from.ReadAsync(buffer, 0, buffer.Length, ct)) > 0)
-                        {
-                            ct.ThrowIfCancellationRequested();
-                            to.Write(buffer, 0, n);
-                            p.Done += n;
-                            p.BytesPerSecond = p.Done / Math.Max(clock.Elapsed.TotalSeconds, 0.001);
-                            report(p);
-                        }
-                    }
+                        sha = await Copy(from, to, p, clock, report, ct);
+                    if (new FileInfo(part).Length != f.Size || sha != f.Sha256)
+                        throw new InvalidDataException("Die Datei " + f.Path + " wurde fehlerhaft heruntergeladen.");
                 }
-                if (new FileInfo(part).Length != f.Size || Hash(part) != f.Sha256)
-                    throw new InvalidDataException("Die Datei " + f.Path + " wurde fehlerhaft heruntergeladen.");
                 File.Delete(target);
                 File.Move(part, target);
             }
             finally
             {
                 File.Delete(part);
+            }
+        }
+
+        // Copies and hashes a stream, reporting its bytes; returns the SHA-256 as lower-case hex.
+        private static async Task<string> Copy(Stream from, Stream to, Progress p, Stopwatch clock, Action<Progress> report, CancellationToken ct)
+        {
+            using (var sha = SHA256.Create())
+            {
+                var buffer = new byte[81920];
+                int n;
+                while ((n = await from.ReadAsync(buffer, 0, buffer.Length, ct)) > 0)
+                {
+                    ct.ThrowIfCancellationRequested();
+                    sha.TransformBlock(buffer, 0, n, null, 0);
+                    to.Write(buffer, 0, n);
+                    p.Done += n;
+                    p.BytesPerSecond = p.Done / Math.Max(clock.Elapsed.TotalSeconds, 0.001);
+                    report(p);
+                }
+                sha.TransformFinalBlock(buffer, 0, 0);
+                return BitConverter.ToString(sha.Hash).Replace("-", "").ToLowerInvariant();
             }
         }
 
@@ -136,13 +145,6 @@ namespace LinnenbachLauncher
         {
             var info = new FileInfo(Target(f));
             return info.Exists && info.Length == f.Size;
-        }
-
-        private static string Hash(string path)
-        {
-            using (var sha = SHA256.Create())
-            using (var s = File.OpenRead(path))
-                return BitConverter.ToString(sha.ComputeHash(s)).Replace("-", "").ToLowerInvariant();
         }
     }
 }
