@@ -48,7 +48,7 @@ namespace LinnenbachLauncher.Tests
         { get { return Path.Combine(Updater.AppDir, "installed.json"); } }
 
         // Serves a game version: pairs of path and content.
-        private Manifest Publish(string version, params string[] files)
+        private void Publish(string version, params string[] files)
         {
             var m = new Manifest { Version = version, Exe = "Linnenbach.exe", Files = new List<ManifestFile>() };
             for (int i = 0; i < files.Length; i += 2)
@@ -60,7 +60,6 @@ namespace LinnenbachLauncher.Tests
             }
             m.TotalSize = m.Files.Sum(f => f.Size);
             server.Files["manifest.json"] = Encoding.UTF8.GetBytes(Json.Write(m));
-            return m;
         }
 
         private static LauncherForm Start()
@@ -163,21 +162,15 @@ namespace LinnenbachLauncher.Tests
         }
 
         [Fact]
-        public void CheckOffersInstallAndShowsNews()
+        public void CheckOffersInstallAndShowsNewsWhereThereAreAny()
         {
             Publish("1.0.0", "Linnenbach.exe", "spiel");
             server.Files["news.json"] = Encoding.UTF8.GetBytes("[{\"Version\":\"1.0.0\",\"Date\":\"2026-12-01\",\"Notes\":[\"Neue Säge\"]}]");
             var form = Start();
             Assert.Equal("NeedInstall: Version 1.0.0 · 0.0 GB", State(form));
-            var news = Field<List<NewsItem>>(form, "news");
-            Assert.Equal("Neue Säge", news.Single().Notes.Single());
-        }
-
-        [Fact]
-        public void CheckWithoutNewsShowsNone()
-        {
-            Publish("1.0.0", "Linnenbach.exe", "spiel");
-            var form = Start();
+            Assert.Equal("Neue Säge", Field<List<NewsItem>>(form, "news").Single().Notes.Single());
+            server.Files.Remove("news.json");
+            Run(form, "Check");
             Assert.Equal("NeedInstall: Version 1.0.0 · 0.0 GB", State(form));
             Assert.Empty(Field<List<NewsItem>>(form, "news"));
         }
@@ -257,10 +250,12 @@ namespace LinnenbachLauncher.Tests
         }
 
         [Fact]
-        public void RepairRestoresOnlyTheDamagedFile()
+        public void RepairRestoresOnlyTheDamagedFileThatAnUpdateTrusts()
         {
             var form = Installed("Linnenbach.exe", "spiel", "Daten/a.dat", "aaaa");
             File.WriteAllText(Path.Combine(GameDir, "Daten", "a.dat"), "xxxx");
+            Run(form, "RunUpdate", false);
+            Assert.Empty(server.Requests); // an update trusts unchanged files of the right size
             Mouse(form, "OnDown", "repairRect");
             Pump(() => Field<object>(form, "state").ToString() != "Working");
             Assert.Equal("Ready: Version 1.0.0 · bereit", State(form));
