@@ -137,6 +137,11 @@ namespace LinnenbachLauncher.Tests
             }
         }
 
+        private static void Settle(LauncherForm form)
+        {
+            Pump(() => !new[] { "Working", "Checking" }.Contains(Field<object>(form, "state").ToString()));
+        }
+
         // Answers the next message box as a user would.
         private static void Answer(DialogResult answer)
         {
@@ -208,7 +213,7 @@ namespace LinnenbachLauncher.Tests
             var form = Start();
             Answer(DialogResult.Yes);
             Call(form, "PrimaryClick");
-            Pump(() => Field<object>(form, "state").ToString() != "Working");
+            Settle(form);
             Assert.Equal("Ready: Version 1.0.0 · bereit", State(form));
             Assert.Equal("wald", File.ReadAllText(Path.Combine(GameDir, "Daten", "welt.dat")));
             Assert.Equal("1.0.0", new Updater("", GameDir).Installed().Version);
@@ -257,7 +262,7 @@ namespace LinnenbachLauncher.Tests
             Run(form, "RunUpdate", false);
             Assert.Empty(server.Requests); // an update trusts unchanged files of the right size
             Mouse(form, "OnDown", "repairRect");
-            Pump(() => Field<object>(form, "state").ToString() != "Working");
+            Settle(form);
             Assert.Equal("Ready: Version 1.0.0 · bereit", State(form));
             Assert.Equal(new[] { "files/Daten/a.dat" }, server.Requests);
             Assert.Equal("aaaa", File.ReadAllText(Path.Combine(GameDir, "Daten", "a.dat")));
@@ -315,7 +320,7 @@ namespace LinnenbachLauncher.Tests
             File.WriteAllText(link, "");
             Answer(DialogResult.Yes);
             Mouse(form, "OnDown", "uninstallRect");
-            Pump(() => Field<object>(form, "state").ToString() != "Checking");
+            Settle(form);
             Assert.Equal("NeedInstall: Version 1.0.0 · 0.0 GB", State(form));
             Assert.False(Directory.Exists(GameDir));
             Assert.False(File.Exists(InstalledJson));
@@ -357,7 +362,7 @@ namespace LinnenbachLauncher.Tests
             Pump(() => server.Requests.Contains("files/Linnenbach.exe"));
             Mouse(form, "OnDown", "closeRect");
             gate.Set();
-            Pump(() => Field<object>(form, "state").ToString() != "Working");
+            Settle(form);
             Assert.Equal("NeedInstall: Abgebrochen – beim nächsten Mal geht es dort weiter", State(form));
             Assert.True(form.IsDisposed);
         }
