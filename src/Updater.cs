@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -67,19 +66,16 @@ namespace LinnenbachLauncher
         public async Task Update(Manifest latest, bool repair, Action<Progress> report, CancellationToken ct)
         {
             var old = Installed();
-            // An update trusts files that are unchanged and have their size; the rest are hashed.
-            var check = latest.Files.Where(f => repair || !Lists(old, f) || !HasSize(f)).ToList();
-            var hashing = new Progress { Phase = "Prüfe Dateien", Total = check.Where(HasSize).Sum(f => f.Size) };
+            var present = latest.Files.Where(HasSize).ToList();
+            // An update trusts present files that are unchanged; the rest are hashed.
+            var check = present.Where(f => repair || !Lists(old, f)).ToList();
+            var hashing = new Progress { Phase = "Prüfe Dateien", Total = check.Sum(f => f.Size) };
             var clock = Stopwatch.StartNew();
-            var fetch = new List<ManifestFile>();
+            var fetch = latest.Files.Except(present).ToList();
             foreach (var f in check)
             {
-                if (HasSize(f))
-                {
-                    using (var from = File.OpenRead(Target(f)))
-                        if (await Copy(from, Stream.Null, hashing, clock, report, ct) == f.Sha256) continue;
-                }
-                fetch.Add(f);
+                using (var from = File.OpenRead(Target(f)))
+                    if (await Copy(from, Stream.Null, hashing, clock, report, ct) != f.Sha256) fetch.Add(f);
             }
 
             var download = new Progress { Phase = "Download", Total = fetch.Sum(f => f.Size) };
