@@ -156,8 +156,8 @@ namespace LinnenbachLauncher
                 using (var sha = SHA256.Create())
                 {
                     string got = BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
-                    if (!string.IsNullOrEmpty(info.Sha256) && got != info.Sha256)
-                        return; // hash mismatch: try next start
+                    if (got != info.Sha256)
+                        return; // missing or wrong hash: try next start
                 }
                 File.WriteAllBytes(fresh, data);
             }

@@ -340,6 +340,11 @@ namespace LinnenbachLauncher.Tests
             Assert.Contains("launcher/new.exe", server.Requests);
             Assert.False(File.Exists(Application.ExecutablePath + ".new"));
             Assert.Equal("NeedInstall: Version 1.0.0 · 0.0 GB", State(form));
+            server.Files["launcher/launcher.json"] = Encoding.UTF8.GetBytes("{\"Version\":\"9.0.0\",\"Url\":\"launcher/new.exe\"}");
+            Directory.CreateDirectory(Application.ExecutablePath + ".new"); // a launcher taken without a hash fails here, before it replaces the test host
+            Run(form, "Check");
+            Directory.Delete(Application.ExecutablePath + ".new");
+            Assert.Equal("NeedInstall: Version 1.0.0 · 0.0 GB", State(form));
         }
 
         [Fact]
