@@ -54,8 +54,8 @@ namespace LinnenbachLauncher
             Font = new Font("Segoe UI", 10f);
             using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("icon.ico"))
                 Icon = new Icon(s);
-            using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("background.jpg"))
-                background = Image.FromStream(s);
+            // GDI+ reads the image's stream as long as the image lives, so it stays open.
+            background = Image.FromStream(Assembly.GetExecutingAssembly().GetManifestResourceStream("background.jpg"));
 
             settings = LoadSettings();
             updater = new Updater(Program.ServerUrl(), settings.InstallDir);
