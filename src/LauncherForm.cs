@@ -163,7 +163,8 @@ namespace LinnenbachLauncher
             }
             File.Delete(exe + ".old");
             File.Move(exe, exe + ".old"); // running files can be renamed, not deleted
-            File.Move(fresh, exe);
+            try { File.Move(fresh, exe); }
+            catch { File.Move(exe + ".old", exe); return; } // keep the old launcher: try next start
             Process.Start(exe);
             Environment.Exit(0);
         }
