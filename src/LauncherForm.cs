@@ -420,7 +420,6 @@ namespace LinnenbachLauncher
             using (var big = new Font("Segoe UI", 28f, FontStyle.Bold))
             using (var small = new Font("Segoe UI Semibold", 12f))
             {
-                var sf = new StringFormat { Alignment = StringAlignment.Center };
                 // Centre the words on the middle of the svg width (620px).
                 float cx = x + 310 * s;
                 DrawSpaced(g, "LINNENBACH", big, Brushes.White, cx, y + 48, 5.5f);
